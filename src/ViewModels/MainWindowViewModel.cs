@@ -70,6 +70,16 @@ namespace SmartNodeOps.ViewModels;
         public Action UpdateMessage => _updateMessage;
 
         public event EventHandler? CanExecuteChanged;
+
+        public bool CanExecute(object? parameter)
+        {
+            return true;
+        }
+
+        public void Execute(object? parameter)
+        {
+            _updateMessage();
+        }
     }
 
     /// <summary>
