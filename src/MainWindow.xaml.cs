@@ -47,7 +47,6 @@ namespace SmartNodeOps
         public MainWindow()
         {
             InitializeComponent();
-            Updater.Initialize();
             
 
         }
@@ -338,7 +337,8 @@ namespace SmartNodeOps
             var dialog = new SetHostnameDialog();
             if (dialog.ShowDialog() == true)
             {
-                var hostname = dialog.Hostname;
+                this.dialog = dialog;
+                isHostnameDialogShown = true;
             }
         }
 
