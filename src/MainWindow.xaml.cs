@@ -273,8 +273,9 @@ namespace SmartNodeOps
                         while (true)
                         {
                             int bytesRead = await stream.ReadAsync(buffer, 0, buffer.Length);
-                            // A read of zero bytes marks the end of the stream.
-                            if (bytesRead <= 0) break;
+                            // A read of zero bytes marks the end of the stream. Cancel clears the
+                            // flag and so stops the download.
+                            if (bytesRead <= 0 || !isCheckingSpeed) break;
 
                             totalBytesRead += bytesRead;
 
@@ -301,10 +302,14 @@ namespace SmartNodeOps
                 // 40 is the 5 MB file in megabits (5 × 8). A 10-second download gives 4 Mbps.
                 var speedMbps = 40.0 / elapsedTime;
 
-                Dispatcher.Invoke(() =>
+                // A canceled test reports no speed.
+                if (isCheckingSpeed)
                 {
-                    ResultTextBox.Text += $"\nDownload speed: {speedMbps:F2} Mbps";
-                });
+                    Dispatcher.Invoke(() =>
+                    {
+                        ResultTextBox.Text += $"\nDownload speed: {speedMbps:F2} Mbps";
+                    });
+                }
             }
             catch (Exception)
             {
@@ -320,14 +325,13 @@ namespace SmartNodeOps
             CancelButton.Visibility = Visibility.Hidden;
         }
         /// <summary>
-        /// Clears the flags and restores the buttons. The port loop stops at its next port.
+        /// Clears the flags. The port loop stops at its next port and the speed test at its next
+        /// read; each restores its own button then, so a new check cannot start beside the old one.
         /// </summary>
         private void CancelButton_Click(object? sender, RoutedEventArgs e)
         {
             isCheckingPorts = false;
             isCheckingSpeed = false;
-            CheckPortsButton.IsEnabled = true;
-            CheckSpeedButton.IsEnabled = true;
             CancelButton.Visibility = Visibility.Hidden;
             ResultTextBox.Text += "\nOperation canceled.";
         }
