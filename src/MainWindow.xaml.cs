@@ -279,10 +279,8 @@ namespace SmartNodeOps
 
                             totalBytesRead += bytesRead;
 
-                            // Fires only when the running total lands exactly on a MiB multiple.
-                            // With full 8192-byte reads that is every 128 reads (128 × 8192 = 1
-                            // MiB).
-                            if (totalBytesRead % (1024 * 1024) == 0) // Update UI every 1MB downloaded
+                            // Fires on the read that crosses a MiB boundary, whatever its size.
+                            if (totalBytesRead % (1024 * 1024) < bytesRead) // Update UI every 1MB downloaded
                             {
                                 var downloaded = totalBytesRead / (1024 * 1024); // MB
                                 // For example, 2 MiB read gives 2 / 5 × 100 = 40%.
