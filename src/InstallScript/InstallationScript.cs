@@ -234,6 +234,12 @@ namespace SmartNodeOps.InstallScript
                 process.BeginErrorReadLine();
 
                 await process.WaitForExitAsync();
+
+                // 3010 is Windows Installer's success that asks for a restart.
+                if (process.ExitCode != 0 && process.ExitCode != 3010)
+                {
+                    throw new InvalidOperationException($"{fileName} exited with code {process.ExitCode}");
+                }
             }
         }
 
