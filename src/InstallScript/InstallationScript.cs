@@ -119,25 +119,30 @@ namespace SmartNodeOps.InstallScript
                     "PiNetworkSetup.exe"
                 };
 
-                await DownloadFilesAsync(fileUrls, fileNames, downloadDir, outputTextBox);
-                await InstallFilesAsync(fileNames, downloadDir, outputTextBox);
+                // A failed download leaves a missing or partial file, so nothing is installed then.
+                if (await DownloadFilesAsync(fileUrls, fileNames, downloadDir, outputTextBox))
+                {
+                    await InstallFilesAsync(fileNames, downloadDir, outputTextBox);
+                }
 
                 await System.Windows.Application.Current.Dispatcher.InvokeAsync(() => installButton.IsEnabled = true);
             }
         }
 
-        private static async Task DownloadFilesAsync(string[] fileUrls, string[] fileNames, string downloadDir, System.Windows.Controls.RichTextBox outputTextBox)
+        private static async Task<bool> DownloadFilesAsync(string[] fileUrls, string[] fileNames, string downloadDir, System.Windows.Controls.RichTextBox outputTextBox)
         {
+            bool allDownloaded = true;
             for (int i = 0; i < fileUrls.Length; i++)
             {
                 string fileUrl = fileUrls[i];
                 string fileName = fileNames[i];
                 string outputFilePath = Path.Combine(downloadDir, fileName);
-                await DownloadFileAsync(fileUrl, outputFilePath, outputTextBox);
+                allDownloaded &= await DownloadFileAsync(fileUrl, outputFilePath, outputTextBox);
             }
+            return allDownloaded;
         }
 
-        private static async Task DownloadFileAsync(string url, string outputFilePath, System.Windows.Controls.RichTextBox outputTextBox)
+        private static async Task<bool> DownloadFileAsync(string url, string outputFilePath, System.Windows.Controls.RichTextBox outputTextBox)
         {
             try
             {
@@ -154,10 +159,12 @@ namespace SmartNodeOps.InstallScript
                 }
 
                 outputTextBox.Dispatcher.Invoke(() => AppendToOutputTextBox(outputTextBox, $"Downloaded file: {outputFilePath}", Brushes.Green));
+                return true;
             }
             catch (Exception ex)
             {
                 outputTextBox.Dispatcher.Invoke(() => AppendToOutputTextBox(outputTextBox, $"Download failed: {ex.Message}", Brushes.Red));
+                return false;
             }
         }
 
