@@ -196,8 +196,7 @@ namespace SmartNodeOps.InstallScript
                 }
                 else
                 {
-                    string scriptPath = filePath;
-                    await ExecuteProcessAsync("powershell.exe", $"-ExecutionPolicy Bypass -File \"{scriptPath}\"", outputTextBox);
+                    await ExecuteProcessAsync("powershell.exe", $"-ExecutionPolicy Bypass -File \"{filePath}\"", outputTextBox);
                 }
 
                 outputTextBox.Dispatcher.Invoke(() => AppendToOutputTextBox(outputTextBox, $"Installation completed: {filePath}", Brushes.Green));
